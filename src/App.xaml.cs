@@ -138,6 +138,11 @@ public partial class App:Application
         MainWindow=window;
         _instance?.ListenAsync(()=>Dispatcher.BeginInvoke((Action)window.Reveal));
         window.Start(!standalone&&LauncherLifecycle.StartsHidden(e.Args));
+        // A launcher started by the update worker confirms its start; a refused confirmation exits
+        // with 1 so that the worker restores the previous build.
+        var ack=Array.IndexOf(e.Args,"--update-ack");
+        if(ack>=0)try{LauncherSelfUpdate.Acknowledge(e.Args[ack+1],e.Args[ack+2]);}
+        catch(Exception){Shutdown(1);}
     }
 
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)

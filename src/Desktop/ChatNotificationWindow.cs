@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using CyroZo.Services;
 
 namespace CyroZo.Desktop;
 
