@@ -96,3 +96,21 @@ internal sealed class Feed : IDisposable
 
     public void Dispose() { listener.Close(); Key.Dispose(); }
 }
+
+/// <summary>Answers each request with respond; keeps the requests and their bodies.</summary>
+internal sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> respond) : HttpMessageHandler
+{
+    internal readonly List<(HttpRequestMessage Request, string Body)> Seen = [];
+
+    internal static HttpResponseMessage Json(object body, System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) =>
+        new(status) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
+        lock (Seen) Seen.Add((request, body));
+        var response = respond(request, body);
+        response.RequestMessage = request;
+        return response;
+    }
+}

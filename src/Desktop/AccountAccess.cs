@@ -228,7 +228,7 @@ internal sealed class AccountAccess(HttpClient http)
     /// <summary>
     /// Only a shape check: one '@', no whitespace or control characters, 3 to 254 characters.
     /// </summary>
-    private static void RequireEmail(string email) { if (email.Length is < 3 or > 254 || email.Any(char.IsWhiteSpace) || email.Any(char.IsControl) || email.Count(static c => c == '@') != 1) throw new InvalidDataException(); }
+    internal static void RequireEmail(string email) { if (email.Length is < 3 or > 254 || email.Any(char.IsWhiteSpace) || email.Any(char.IsControl) || email.Count(static c => c == '@') != 1) throw new InvalidDataException(); }
     private void RequireFlow() { if (_flowId is null || _flowSecret is null) throw new InvalidOperationException(); }
     private void SetFlow(JsonElement root)
     {

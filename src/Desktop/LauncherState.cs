@@ -56,6 +56,7 @@ public sealed class LauncherState
     public string Status { get; set; } = "Получаем сведения о выпуске…";
     public string Error { get; set; } = "";
     public string LastChecked { get; set; } = "";
+    public bool ChatOpen { get; set; }
 
     /// <summary>
     /// Collections start empty rather than null so bindings and loops need no null checks before

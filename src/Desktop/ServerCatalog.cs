@@ -40,3 +40,13 @@ public sealed record NewsEntry
     public string Image { get; init; } = "";
     public string[] Body { get; init; } = Array.Empty<string>();
 }
+
+/// <summary>
+/// The servers the launcher knows: only "velmetix", which LauncherConfig.ServerUpdateUri,
+/// ClientAccess and ServerContentUpdates support. Nothing reports a status, so it stays "unknown".
+/// </summary>
+internal static class ServerCatalog
+{
+    internal static IReadOnlyList<ServerEntry> Entries { get; } =
+        [new ServerEntry { Id = "velmetix", Name = "VelmeTix", Number = "1", Mode = "Roleplay" }];
+}
