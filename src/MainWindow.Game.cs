@@ -169,21 +169,22 @@ internal sealed partial class MainWindow
             state.Phase = "idle";
             state.Status = "Подготовка файлов отменена.";
         }
-        catch (InvalidOperationException exception) when (exception.Message.Contains("пароль", StringComparison.OrdinalIgnoreCase))
-        {
-            // The server asks for its join password, or the one given was wrong: the page asks again.
-            state.Phase = "password";
-            state.Error = exception.Message;
-        }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            state.Phase = "idle";
-            state.Error = Describe(exception);
+            (state.Phase, state.Error) = Failure(exception);
         }
         finally { contentCancel = null; }
         Post();
         await CheckContentAsync();
     }
+
+    /// <summary>
+    /// ClientAccess answers that the server asks for its join password, or that the one given was
+    /// wrong: the phase goes to "password", so that the page asks for it.
+    /// </summary>
+    private static (string Phase, string Message) Failure(Exception exception) =>
+        exception is InvalidOperationException && exception.Message.Contains("пароль", StringComparison.OrdinalIgnoreCase)
+            ? ("password", exception.Message) : ("idle", Describe(exception));
 
     private static bool Fits(ServerContentUpdates updates, ClientRuntime runtime, ServerContentRelease release)
     {
@@ -217,14 +218,13 @@ internal sealed partial class MainWindow
             state.GamePath = LauncherStorage.LoadGamePath();
             var existing = ClientRuntime.LoadMetadata();
             ClientRuntime.SelectSource(folder, ServerUpdates().ContentDirectory, existing).SaveSource(existing);
-            state.RuntimeStatus = "";
+            _ = CheckContentAsync();
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             state.RuntimeStatus = exception.Message;
+            Post();
         }
-        Post();
-        _ = CheckContentAsync();
     }
 
     private uint SteamAccount()
@@ -304,15 +304,9 @@ internal sealed partial class MainWindow
             state.PlayPhase = "idle";
             state.PlayStatus = "Игра завершена.";
         }
-        catch (InvalidOperationException exception) when (exception.Message.Contains("пароль", StringComparison.OrdinalIgnoreCase))
-        {
-            state.PlayPhase = "password";
-            state.PlayError = exception.Message;
-        }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            state.PlayPhase = "idle";
-            state.PlayError = Describe(exception);
+            (state.PlayPhase, state.PlayError) = Failure(exception);
         }
         Post();
     }
