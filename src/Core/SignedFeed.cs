@@ -103,6 +103,16 @@ internal static class SignedFeed
         }
     }
 
+    /// <summary>Copies source into copy and flushes it to disk, so that a move puts complete bytes in place.</summary>
+    internal static async Task CopyToDiskAsync(string source, string copy, CancellationToken token)
+    {
+        Desktop.LauncherStorage.CheckPath(copy);
+        await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.Asynchronous);
+        await using var output = new FileStream(copy, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.Asynchronous);
+        await input.CopyToAsync(output, token);
+        output.Flush(flushToDisk: true);
+    }
+
     /// <summary>Hex SHA-256 of a file, uppercase.</summary>
     internal static async Task<string> HashFileAsync(string path, CancellationToken token)
     {

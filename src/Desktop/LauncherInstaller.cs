@@ -34,13 +34,7 @@ internal sealed class LauncherInstaller
         if (!Path.GetFullPath(sourceExecutable).Equals(executable, StringComparison.OrdinalIgnoreCase))
         {
             var copy = executable + ".install";
-            LauncherStorage.CheckPath(copy);
-            await using (var input = new FileStream(sourceExecutable, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.Asynchronous))
-            await using (var output = new FileStream(copy, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.Asynchronous))
-            {
-                await input.CopyToAsync(output);
-                output.Flush(flushToDisk: true);
-            }
+            await SignedFeed.CopyToDiskAsync(sourceExecutable, copy, CancellationToken.None);
             File.Move(copy, executable, overwrite: true);
         }
         new FileStream(Path.Combine(directory, LockName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None).Dispose();
@@ -94,9 +88,9 @@ internal sealed class LauncherInstaller
         directory = Path.GetFullPath(directory);
         var executable = Path.Combine(directory, ExecutableName);
         if (!IsInstalledExecutable(executable)) throw new InvalidDataException("Лаунчер в этой папке не установлен.");
+        // IsInstalledExecutable has just matched the receipt's hash to the file.
         var receipt = ReadReceipt(executable);
-        if (!receipt.Sha256.Equals(sha256, StringComparison.OrdinalIgnoreCase) ||
-            !(await SignedFeed.HashFileAsync(executable, token)).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+        if (!receipt.Sha256.Equals(sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Установленный лаунчер изменился.");
         foreach (var shortcut in receipt.Shortcuts)
         {
