@@ -94,7 +94,6 @@ public class DownloadEngineTests : IDisposable
             new Progress(p => { seen = p.NetworkBytes; if (p.NetworkBytes >= 1000) cancel.Cancel(); }), cancel.Token));
 
         Assert.InRange(seen, 1000, 199_999);
-        Assert.False(File.Exists(Path.Combine(target, ".dormezo-state.json")));
         Assert.False(await engine.HasCompleteReceiptAsync(manifest, target, CancellationToken.None));
     }
 
@@ -112,6 +111,26 @@ public class DownloadEngineTests : IDisposable
         Assert.False(File.Exists(Path.Combine(target, "old.txt")));
         Assert.True(File.Exists(Path.Combine(target, "new.txt")));
         Assert.True(File.Exists(Path.Combine(target, "mine.txt")));
+    }
+
+    [Fact]
+    public async Task AnUpdateInterruptedOnceStillRemovesTheOldReleaseWhenItCompletes()
+    {
+        feed.PutManifest(5, new() { ["c/old.txt"] = [1], ["a.txt"] = [2] });
+        var engine = Engine();
+        await engine.InstallAsync(await engine.FetchManifestAsync(CancellationToken.None), target, null, CancellationToken.None);
+        File.WriteAllText(Path.Combine(target, "mine.txt"), "user file");
+        feed.PutManifest(6, Files("6"));
+        var manifest = await engine.FetchManifestAsync(CancellationToken.None);
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.InstallAsync(manifest, target,
+            new Progress(p => { if (p.NetworkBytes >= 1000) cancel.Cancel(); }), cancel.Token));
+
+        await engine.InstallAsync(manifest, target, null, CancellationToken.None);
+
+        Assert.Equal([".dormezo-state.json", "a.txt", "mine.txt", "sub/b.bin"], Directory
+            .GetFiles(target, "*", SearchOption.AllDirectories)
+            .Select(path => Path.GetRelativePath(target, path).Replace('\\', '/')).Order(StringComparer.Ordinal));
     }
 
     [Fact]
