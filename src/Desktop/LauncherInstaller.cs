@@ -26,7 +26,7 @@ internal sealed class LauncherInstaller
     internal async Task<LauncherInstallResult> InstallAsync(string? sourceExecutable, string target, LauncherInstallOptions options)
     {
         if (sourceExecutable is null || !File.Exists(sourceExecutable)) throw new FileNotFoundException("Не найден файл лаунчера для установки.");
-        var directory = Path.GetFullPath(target);
+        var directory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
         var executable = Path.Combine(directory, ExecutableName);
         foreach (var path in new[] { directory, executable, Path.Combine(directory, LockName), Path.Combine(directory, ReceiptName) })
             LauncherStorage.CheckPath(path);
@@ -85,7 +85,7 @@ internal sealed class LauncherInstaller
     /// </summary>
     internal async Task UninstallAsync(string directory, string sha256, CancellationToken token)
     {
-        directory = Path.GetFullPath(directory);
+        directory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory));
         var executable = Path.Combine(directory, ExecutableName);
         if (!IsInstalledExecutable(executable)) throw new InvalidDataException("Лаунчер в этой папке не установлен.");
         // IsInstalledExecutable has just matched the receipt's hash to the file.
