@@ -21,7 +21,8 @@ internal sealed partial class MainWindow : Window
 {
     private const string Origin = "https://launcher.velmetix.invalid/";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly LauncherState state = new();
+    // Status is the page's last word on installing the server's files; the release check has its own line.
+    private readonly LauncherState state = new() { Status = "" };
     private readonly bool standalone;
     private readonly WebView2 page = new();
     private readonly WebView2 chatView = new() { Width = 440, Visibility = Visibility.Collapsed };
