@@ -56,7 +56,7 @@ public partial class App:Application
                     using var process=Process.Start(LauncherSelfUpdate.PrepareApply(Environment.ProcessPath,staged))??throw new IOException("Не удалось запустить обновление.");
                 }
                 Shutdown(0);
-            }catch(Exception){Shutdown(1);}
+            }catch(Exception ex){MessageBox.Show("Не удалось обновить лаунчер: "+ex.Message,"Contoso Portal");Shutdown(1);}
             return;
         }
         // Recovery is skipped for the acknowledgement and install modes, which would otherwise be

@@ -53,6 +53,12 @@ public class ContentUpdatesTests : IDisposable
         Assert.Equal(Path.Combine(root, "Client"), installed.GameDirectory);
         Assert.True(File.Exists(Path.Combine(root, "Client", "game.cfg")));
         Assert.Equal(installed, ClientRuntime.Load());
+        // Once the copy is removed, it may be prepared again from another game folder.
+        Directory.Delete(Path.Combine(root, "Client"), true);
+        var installation = new DORMEZO_ClientInstallation(root, () => false);
+        Assert.Equal(Path.Combine(root, "Client"), await installation.PrepareAsync(Game().Directory, null, CancellationToken.None));
+        // A drive root keeps its separator, so the copy does not land in that drive's current folder.
+        Assert.Equal(Path.Combine(Path.GetPathRoot(root)!, "Client"), new DORMEZO_ClientInstallation(Path.GetPathRoot(root)!).ClientDirectory);
     }
 
     [Fact]

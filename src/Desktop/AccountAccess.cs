@@ -294,12 +294,13 @@ internal sealed class AccountAccess(HttpClient http)
         if (body is not null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         if (token is not null) request.Headers.Authorization = new("Bearer", token);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
+        // A 401 or 403 is reported whatever its body, so a revoked session is cleared.
+        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+            throw new UnauthorizedAccessException();
         // A changed request URI means the client followed a redirect, which is rejected; the
         // declared length and media type are checked before the body is read.
         if (response.RequestMessage?.RequestUri != request.RequestUri || response.Content.Headers.ContentLength > maxBytes || response.Content.Headers.ContentType?.MediaType != "application/json")
             throw new InvalidDataException();
-        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
-            throw new UnauthorizedAccessException();
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException("account_request_rejected");
         await using var stream = await response.Content.ReadAsStreamAsync(cancel);

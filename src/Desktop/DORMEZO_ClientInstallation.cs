@@ -19,7 +19,7 @@ internal sealed class DORMEZO_ClientInstallation
     public DORMEZO_ClientInstallation(string installRoot, Func<bool>? gameRunning = null)
     {
         requestedRoot = installRoot;
-        root = Path.GetFullPath(requestedRoot).TrimEnd(Path.DirectorySeparatorChar);
+        root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(requestedRoot));
         isRunning = gameRunning ?? GameRunning;
     }
     internal string ClientDirectory => Path.Combine(root, "Client");
@@ -43,7 +43,7 @@ internal sealed class DORMEZO_ClientInstallation
     {
         EnsureStopped();
         token.ThrowIfCancellationRequested();
-        var source = Path.GetFullPath(sourceDirectory).TrimEnd(Path.DirectorySeparatorChar);
+        var source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourceDirectory));
         LauncherStorage.CheckPath(root); LauncherStorage.CheckPath(source);
         LauncherStorage.CheckPath(ClientDirectory);
         if (!Path.IsPathFullyQualified(requestedRoot) || root.StartsWith("\\\\") || source.StartsWith("\\\\"))
@@ -155,6 +155,7 @@ internal sealed class DORMEZO_ClientInstallation
         // The move is the only step that creates the client folder, so an existing client folder
         // always came from a fully verified staging copy.
         Directory.Move(stage, ClientDirectory);
+        File.Delete(marker);
         return ClientDirectory;
     }
 
@@ -175,7 +176,7 @@ internal sealed class DORMEZO_ClientInstallation
     /// </summary>
     private static bool Within(string path, string parent)
         => path.Equals(parent, StringComparison.OrdinalIgnoreCase)
-            || path.StartsWith(parent + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            || path.StartsWith(parent.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     private static IEnumerable<string> Paths(string directory)
     {
         LauncherStorage.CheckPath(directory);

@@ -89,7 +89,7 @@ public sealed class WebsiteNews : IDisposable
                         // output share one entry in images.
                         stagedMedia[mediaVersion] = (jpeg, clock()); string key = ImageKey(jpeg); images[key] = jpeg; entry = entry with { Image = key };
                     }
-                    catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException or ArgumentException or NotSupportedException or InvalidOperationException or OperationCanceledException) { cancellationToken.ThrowIfCancellationRequested(); }
+                    catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException or FormatException or ArgumentException or NotSupportedException or InvalidOperationException or OperationCanceledException) { cancellationToken.ThrowIfCancellationRequested(); }
                 }
             }
             news.Add(entry);
