@@ -97,8 +97,8 @@ public partial class App:Application
                 // install is never cancelled by byte count.
                 var cancelAt=long.TryParse(ReadArg(e.Args,"--cancel-after-bytes"),out var bytes)?bytes:long.MaxValue;
                 var manifest=await engine.FetchManifestAsync(cancel.Token);
-                var result2=await engine.InstallAsync(manifest,target,new InlineProgress(p=>{if(p.NetworkBytes>=cancelAt)cancel.Cancel();}),cancel.Token);
-                if(!await WriteResult(resultPath,new{ok=true,result=result2,version=manifest.Version,contentVersion=manifest.ContentVersion}))
+                var installResult=await engine.InstallAsync(manifest,target,new InlineProgress(p=>{if(p.NetworkBytes>=cancelAt)cancel.Cancel();}),cancel.Token);
+                if(!await WriteResult(resultPath,new{ok=true,result=installResult,version=manifest.Version,contentVersion=manifest.ContentVersion}))
                 {Shutdown(3);return;}
                 Shutdown(0);
             }catch(Exception ex){failure=ex;code=1;}
@@ -128,7 +128,7 @@ public partial class App:Application
                 try{await _instance.SignalAsync(!LauncherLifecycle.StartsHidden(e.Args));}
                 catch(Exception ex) when(ex is IOException or OperationCanceledException)
                 {
-                    System.Windows.MessageBox.Show("Лаунчер уже запускается. Повторите открытие через несколько секунд.","Contoso Community");
+                    MessageBox.Show("Лаунчер уже запускается. Повторите открытие через несколько секунд.","Contoso Community");
                 }
                 Shutdown();
                 return;
@@ -136,7 +136,7 @@ public partial class App:Application
         }
         var window=new MainWindow(ReadArg(e.Args,"--target"),standalone);
         MainWindow=window;
-        _instance?.ListenAsync(()=>Dispatcher.BeginInvoke((Action)window.Reveal));
+        _instance?.ListenAsync(()=>Dispatcher.BeginInvoke(window.Reveal));
         window.Start(!standalone&&LauncherLifecycle.StartsHidden(e.Args));
         // A launcher started by the update worker confirms its start; a refused confirmation exits
         // with 1 so that the worker restores the previous build.

@@ -79,7 +79,7 @@ internal sealed class AccountAccess(HttpClient http)
                 using var stream = new MemoryStream(bytes);
                 var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.None);
                 // Only a single-frame 144x180 JPEG is accepted.
-                if (decoder is not System.Windows.Media.Imaging.JpegBitmapDecoder || decoder.Frames.Count != 1 || decoder.Frames[0].PixelWidth != 144 || decoder.Frames[0].PixelHeight != 180) throw new InvalidDataException();
+                if (decoder is not JpegBitmapDecoder || decoder.Frames.Count != 1 || decoder.Frames[0].PixelWidth != 144 || decoder.Frames[0].PixelHeight != 180) throw new InvalidDataException();
                 // Copying the pixels forces a full decode, so corrupt image data throws here
                 // instead of when the photo is shown; e.g. 144 px at 32 bpp gives a stride of
                 // (4608 + 7) / 8 = 576 bytes.

@@ -45,7 +45,7 @@ internal sealed class ChatNotifications : IDisposable
         nint desktop = OpenInputDesktop(0, false, 1);
         if (desktop == 0) return false;
         // The size argument is in bytes, so 256 covers the 128-character buffer.
-        try { var name = new StringBuilder(128); int needed; return GetUserObjectInformation(desktop, 2, name, 256, out needed) && name.ToString() == "Default"; }
+        try { var name = new StringBuilder(128); return GetUserObjectInformation(desktop, 2, name, 256, out _) && name.ToString() == "Default"; }
         finally { CloseDesktop(desktop); }
     }
 

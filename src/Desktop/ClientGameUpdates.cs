@@ -18,7 +18,7 @@ internal sealed record ClientGameRelease(
 internal sealed class ClientGameUpdates
 {
     private readonly DownloadEngine engine;
-    private readonly string generations;
+    private readonly string releasesDirectory;
     private readonly string deliveryLock;
     private readonly Func<bool> gameRunning;
     private readonly Func<string, Version> readVersion;
@@ -31,9 +31,9 @@ internal sealed class ClientGameUpdates
         // refused, including UNC shares.
         if (!Path.IsPathFullyQualified(root) || root.StartsWith(@"\\", StringComparison.Ordinal))
             throw new InvalidDataException("Нужна локальная папка установки игры.");
-        generations = Path.GetFullPath(Path.Combine(root, "ClientReleases"));
+        releasesDirectory = Path.GetFullPath(Path.Combine(root, "ClientReleases"));
         deliveryLock = Path.GetFullPath(Path.Combine(root, ".dormezo-game-delivery.lock"));
-        LauncherStorage.CheckPath(generations);
+        LauncherStorage.CheckPath(releasesDirectory);
         this.gameRunning = gameRunning ?? DORMEZO_ClientInstallation.GameRunning;
         this.readVersion = readVersion ?? ReadVersion;
         engine = new DownloadEngine(client, feedUri, publicKeyPem, null, "client-game");
@@ -80,11 +80,11 @@ internal sealed class ClientGameUpdates
 
     private async Task CheckFloorAsync(Manifest manifest, ClientRuntime? existing, CancellationToken token)
     {
-        LauncherStorage.CheckPath(generations);
-        if (Directory.Exists(generations))
+        LauncherStorage.CheckPath(releasesDirectory);
+        if (Directory.Exists(releasesDirectory))
         {
             var count = 0;
-            foreach (var directory in Directory.EnumerateDirectories(generations))
+            foreach (var directory in Directory.EnumerateDirectories(releasesDirectory))
             {
                 // The cap of 10,000 folders stops a flooded releases directory from making every
                 // check unbounded.
@@ -102,7 +102,7 @@ internal sealed class ClientGameUpdates
         var current = Path.GetFullPath(existing.GameDirectory);
         // An existing install outside ClientReleases is not checked; the trailing separator stops
         // a sibling such as ClientReleases2 from matching.
-        if (!current.StartsWith(generations + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
+        if (!current.StartsWith(releasesDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
         LauncherStorage.CheckPath(current);
         // A managed install without its state file is treated as broken rather than silently
         // trusted.
@@ -112,7 +112,7 @@ internal sealed class ClientGameUpdates
     }
     private string Target(Manifest manifest)
     {
-        var target = Path.Combine(generations, manifest.Sequence.ToString(CultureInfo.InvariantCulture));
+        var target = Path.Combine(releasesDirectory, manifest.Sequence.ToString(CultureInfo.InvariantCulture));
         LauncherStorage.CheckPath(target); return target;
     }
     private void EnsureStopped() { if (gameRunning()) throw new IOException("Завершите игру перед обновлением клиента."); }

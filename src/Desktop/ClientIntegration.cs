@@ -282,10 +282,10 @@ internal static class DownloadAccessGate
         string joinPassword,
         CancellationToken cancel)
     {
-        var grantOwnerName = await requireAccount(cancel);
-        if (string.IsNullOrWhiteSpace(grantOwnerName))
+        var sessionToken = await requireAccount(cancel);
+        if (string.IsNullOrWhiteSpace(sessionToken))
             throw new UnauthorizedAccessException("Войдите в аккаунт Republic перед подготовкой файлов.");
-        var grant = await access.RequestDownloadAsync(serverId, grantOwnerName, cancel, joinPassword);
+        var grant = await access.RequestDownloadAsync(serverId, sessionToken, cancel, joinPassword);
         // A cancellation that arrives after the grant is issued stops here, before the grant is
         // installed on the handler.
         cancel.ThrowIfCancellationRequested();

@@ -155,7 +155,7 @@ public static class LauncherSelfUpdate
                 if (existing?.JobPath != Path.GetFullPath(jobPath))
                     throw new IOException("Другая операция обновления ещё не завершена.");
                 Restore(job, installDir, backup, receiptBackup, journalPath);
-                LauncherSelfUpdate.StartApp(job.Executable);
+                StartApp(job.Executable);
                 return 2;
             }
             // Backups without a journal cannot be put in any phase, so the worker stops rather
@@ -165,8 +165,8 @@ public static class LauncherSelfUpdate
             if (Hash(job.Executable) != job.OldHash || !LauncherInstaller.IsInstalledExecutable(job.Executable))
                 throw new InvalidDataException("Установка лаунчера изменилась.");
 
-            using var feedHttp = new LauncherUpdateClient(feed, publicKeyPem, LauncherSelfUpdate.UpdateRoot);
-            var staged = await feedHttp.VerifyStagedAsync(job.StagedDirectory, job.CurrentVersion);
+            using var updateClient = new LauncherUpdateClient(feed, publicKeyPem, UpdateRoot);
+            var staged = await updateClient.VerifyStagedAsync(job.StagedDirectory, job.CurrentVersion);
             // ProductVersion can carry a "+metadata" suffix; only the part before '+' must equal
             // the signed release version.
             if ((FileVersionInfo.GetVersionInfo(staged.ExecutablePath).ProductVersion?.Split('+')[0] ?? "") !=
@@ -181,7 +181,7 @@ public static class LauncherSelfUpdate
             // so an interruption from here on is always seen by PendingRecovery.
             LauncherUpdateClient.WriteDurable(journalPath, JsonSerializer.SerializeToUtf8Bytes(
                 new Journal(Path.GetFullPath(jobPath), "prepared", staged.Release.File.Sha256), Json));
-            Process? parentHandle = null;
+            Process? newLauncher = null;
             try
             {
                 await using (var source = new FileStream(staged.ExecutablePath, FileMode.Open, FileAccess.Read,
@@ -203,16 +203,16 @@ public static class LauncherSelfUpdate
                 // A stale acknowledgement from an earlier attempt would end the wait below at
                 // once, so it is removed before the new launcher starts.
                 if (File.Exists(acknowledgement)) File.Delete(acknowledgement);
-                var start = LauncherSelfUpdate.AppStart(job.Executable);
+                var start = AppStart(job.Executable);
                 start.ArgumentList.Add("--update-ack");
                 start.ArgumentList.Add(Path.GetFullPath(jobPath));
                 start.ArgumentList.Add(job.Token);
-                parentHandle = Process.Start(start) ?? throw new IOException("Не удалось запустить обновлённый лаунчер.");
+                newLauncher = Process.Start(start) ?? throw new IOException("Не удалось запустить обновлённый лаунчер.");
                 var startupTimer = Stopwatch.StartNew();
                 var acknowledged = false;
                 // Waits at most 90 seconds, polling every 200 ms; if the new process exits first,
                 // the wait ends without an acknowledgement.
-                while (startupTimer.Elapsed < TimeSpan.FromSeconds(90) && !parentHandle.HasExited)
+                while (startupTimer.Elapsed < TimeSpan.FromSeconds(90) && !newLauncher.HasExited)
                 {
                     // The readiness rendezvous is token-exact.
                     if (File.Exists(acknowledgement) &&
@@ -240,16 +240,16 @@ public static class LauncherSelfUpdate
                 }
                 return 0;
             }
-            catch (Exception exception)
+            catch
             {
                 // The new launcher must be gone before Restore moves the backup over its
                 // executable; if it does not quit within 10 seconds the worker returns 3 and
                 // leaves the journal for recovery.
-                if (parentHandle is not null && !parentHandle.HasExited)
+                if (newLauncher is not null && !newLauncher.HasExited)
                 {
-                    parentHandle.CloseMainWindow();
+                    newLauncher.CloseMainWindow();
                     using var quitTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                    try { await parentHandle.WaitForExitAsync(quitTimeout.Token); }
+                    try { await newLauncher.WaitForExitAsync(quitTimeout.Token); }
                     catch (OperationCanceledException) { return 3; }
                 }
                 Restore(job, installDir, backup, receiptBackup, journalPath);
@@ -257,7 +257,7 @@ public static class LauncherSelfUpdate
             }
             finally
             {
-                parentHandle?.Dispose();
+                newLauncher?.Dispose();
             }
         }
         catch (Exception exception)
@@ -266,8 +266,8 @@ public static class LauncherSelfUpdate
         {
             try
             {
-                Directory.CreateDirectory(LauncherSelfUpdate.UpdateRoot);
-                LauncherUpdateClient.WriteDurable(Path.Combine(LauncherSelfUpdate.UpdateRoot, "last-result.json"),
+                Directory.CreateDirectory(UpdateRoot);
+                LauncherUpdateClient.WriteDurable(Path.Combine(UpdateRoot, "last-result.json"),
                     JsonSerializer.SerializeToUtf8Bytes(new { Ok = false, job?.CurrentVersion, exception.Message }, Json));
             }
             catch (Exception writeFailure) when (writeFailure is IOException or UnauthorizedAccessException)
@@ -281,7 +281,7 @@ public static class LauncherSelfUpdate
                 {
                     if (!ParentRunning(job) && Hash(job.Executable) == job.OldHash &&
                         LauncherInstaller.IsInstalledExecutable(job.Executable))
-                        LauncherSelfUpdate.StartApp(job.Executable);
+                        StartApp(job.Executable);
                 }
                 catch (Exception startupFailure)
                     when (startupFailure is IOException or UnauthorizedAccessException or Win32Exception or InvalidDataException) { }

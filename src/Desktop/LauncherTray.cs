@@ -91,7 +91,7 @@ internal sealed class LauncherTray : IDisposable
             // Left button up or double-click opens the window.
             if (action is 0x0202 or 0x0203) _reveal();
             // 0x0205 is right button up, which opens the context menu at the mouse pointer.
-            if (lParam.ToInt32() == 0x0205)
+            if (action == 0x0205)
             {
                 // Official WM_CONTEXTMENU workaround: a hidden owner must be
                 // foreground before the native tray menu's first dismiss click.

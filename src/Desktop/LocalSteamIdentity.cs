@@ -31,10 +31,10 @@ internal static class LocalSteamIdentity
     {
         var expected = KnownAccountId();
         using var key = Registry.CurrentUser.OpenSubKey(SteamKey);
-        var processes = System.Diagnostics.Process.GetProcessesByName("steam");
+        var processes = Process.GetProcessesByName("steam");
         try
         {
-            using var current = System.Diagnostics.Process.GetCurrentProcess();
+            using var current = Process.GetCurrentProcess();
             var steam = new List<(int Id, int Session)>();
             foreach (var process in processes)
                 try { steam.Add((process.Id, process.SessionId)); }
@@ -169,4 +169,4 @@ internal sealed record SteamPresence(
     uint ActiveUser,
     int CurrentSessionId,
     int? RegistryPid,
-    System.Collections.Generic.IReadOnlyList<(int Id, int Session)> SteamProcesses);
+    IReadOnlyList<(int Id, int Session)> SteamProcesses);

@@ -58,7 +58,7 @@ public sealed class WebsiteNews : IDisposable
             string id = doc.TryGetProperty("id", out JsonElement idElement) && idElement.ValueKind == JsonValueKind.Number ? idElement.GetRawText() : Text(doc, "id", 128), title = Text(doc, "title", 256);
             if (id.Length == 0 || title.Length == 0 || !DateTimeOffset.TryParse(Text(doc, "publishedAt", 64), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out DateTimeOffset publishedAt) || !ids.Add(id)) continue;
             List<string> blocks = new(); int nodeCount = 0;
-            if (doc.TryGetProperty("body", out JsonElement body) && body.ValueKind == JsonValueKind.Object && body.TryGetProperty("root", out JsonElement root2)) ExtractBlocks(root2, blocks, ref nodeCount, 0);
+            if (doc.TryGetProperty("body", out JsonElement body) && body.ValueKind == JsonValueKind.Object && body.TryGetProperty("root", out JsonElement bodyRoot)) ExtractBlocks(bodyRoot, blocks, ref nodeCount, 0);
             string summary = Text(doc, "short", 2048);
             // Every entry keeps at least one body block, as ValidEntry requires.
             if (blocks.Count == 0) blocks.Add(summary.Length > 0 ? summary : title);
